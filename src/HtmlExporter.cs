@@ -221,7 +221,7 @@ namespace DiscordBackup
             text = System.Text.RegularExpressions.Regex.Replace(text, @"\*\*(.+?)\*\*", "<b>$1</b>");
             text = System.Text.RegularExpressions.Regex.Replace(text, @"\*(.+?)\*", "<i>$1</i>");
             text = System.Text.RegularExpressions.Regex.Replace(text, @"`(.+?)`", "<code>$1</code>");
-            text = System.Text.RegularExpressions.Regex.Replace(text, @"(https?://[^\s&lt;&gt;""]+)", "<a href=\"$1\" target=\"_blank\" rel=\"noopener\">$1</a>");
+            text = System.Text.RegularExpressions.Regex.Replace(text, @"(https?://(?:(?!&lt;|&gt;|&quot;)[^\s<""])+)", "<a href=\"$1\" target=\"_blank\" rel=\"noopener\">$1</a>");
             return text;
         }
 
