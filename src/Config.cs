@@ -27,6 +27,9 @@ namespace DiscordBackup
         [JsonProperty("DownloadImages")]
         public bool DownloadImages { get; set; } = true;
 
+        [JsonProperty("ApiBaseUrl")]
+        public string ApiBaseUrl { get; set; } = "https://discord.com/api/v10/";
+
         /// <summary>
         /// Returns null for a missing file and for any read or JSON error alike; callers cannot
         /// tell the two apart.

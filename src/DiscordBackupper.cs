@@ -186,7 +186,7 @@ namespace DiscordBackup
         private async Task<T> GetAsync<T>(string endpoint)
         {
             _requestCount++;
-            string url = "https://discord.com/api/v10/" + endpoint;
+            string url = _config.ApiBaseUrl + endpoint;
 
             for (int retry = 0; retry < 5; retry++)
             {
