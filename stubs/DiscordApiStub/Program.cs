@@ -84,9 +84,10 @@ namespace DiscordApiStub
 
             var guild = _data["guild"];
             var channels = _data["channels"].AsArray();
-            if (parts[2] == "guilds" && parts[3] == (string)guild["id"] && parts.Length == 4)
+            bool isGuild = parts[2] == "guilds" && parts[3] == (string)guild["id"];
+            if (isGuild && parts.Length == 4)
                 Write(res, 200, guild.ToJsonString());
-            else if (parts[2] == "guilds" && parts[3] == (string)guild["id"] && parts.Length == 5 && parts[4] == "channels")
+            else if (isGuild && parts.Length == 5 && parts[4] == "channels")
                 Write(res, 200, channels.ToJsonString());
             else if (parts[2] == "channels" && parts.Length == 5 && parts[4] == "messages" && channels.Any(c => (string)c["id"] == parts[3]))
             {
