@@ -31,8 +31,8 @@ namespace DiscordBackup
         public string ApiBaseUrl { get; set; } = "https://discord.com/api/v10/";
 
         /// <summary>
-        /// Returns null for a missing file and for any read or JSON error alike; callers cannot
-        /// tell the two apart.
+        /// Returns null for a missing file and for any read or JSON error alike; callers check
+        /// whether the file exists to tell the two apart.
         /// </summary>
         public static Config Load(string path)
         {

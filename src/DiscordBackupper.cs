@@ -129,9 +129,10 @@ namespace DiscordBackup
                 if (before != null) url += "&before=" + before;
 
                 var batch = await GetAsync<List<DiscordMessage>>(url);
-                // An empty page marks the end of history. A failed request also ends paging, and
-                // the messages gathered so far are kept.
-                if (batch == null || batch.Count == 0) break;
+                // An empty page marks the end of history. A failed request fails the channel, so an
+                // incomplete history is not saved as a finished one.
+                if (batch == null) throw new Exception("メッセージの取得に失敗しました。");
+                if (batch.Count == 0) break;
 
                 all.AddRange(batch);
                 // Each page arrives newest first, so the last item is the oldest and becomes the

@@ -17,7 +17,14 @@ namespace DiscordBackup
             // config.json を読む
             var config = Config.Load("config.json");
             // Load returns null both when the file is missing and when it cannot be read or
-            // parsed, so a broken config is also overwritten with the sample.
+            // parsed; only a missing file is replaced with the sample, a broken one is kept.
+            if (config == null && System.IO.File.Exists("config.json"))
+            {
+                Console.WriteLine("[エラー] config.json を読み込めませんでした。書式を確認してください。");
+                Console.ReadKey();
+                return;
+            }
+
             if (config == null)
             {
                 Config.CreateSample("config.json");

@@ -24,8 +24,9 @@ namespace DiscordApiStub
         /// <summary>
         /// Data file: { "token", "guild": {id, name, icon}, "channels": [...], "messages": {
         /// channelId: [...] } }. An attachment url without a scheme names a file beside the data
-        /// file and is served from this stand-in. rateLimit above zero answers 429 past that many
-        /// API requests within one second.
+        /// file and is served from this stand-in. A message with "error": status makes the page
+        /// that would hold it answer with that status. rateLimit above zero answers 429 past that
+        /// many API requests within one second.
         /// </summary>
         public ApiStub(string dataPath, string prefix, int rateLimit)
         {
@@ -101,6 +102,8 @@ namespace DiscordApiStub
                     .Take(limit)
                     .Select(m => m.DeepClone())
                     .ToArray());
+                var failing = page.FirstOrDefault(m => m["error"] != null);
+                if (failing != null) { Write(res, (int)failing["error"], "{\"message\": \"Server Error\"}"); return; }
                 string self = ctx.Request.Url.GetLeftPart(UriPartial.Authority) + "/files/";
                 foreach (var att in page.SelectMany(m => m["attachments"]?.AsArray() ?? new JsonArray()))
                     if (!((string)att["url"]).Contains("://")) att["url"] = self + (string)att["url"];

@@ -140,6 +140,12 @@ namespace DiscordBackup.Tests
             Assert.Contains("#news ... 1 件 [失敗] ", output);
             Assert.Contains("#big ... 151 件 ✓", output);
             Assert.DoesNotContain("news", File.ReadAllText(Path.Combine(root, "index.html")));
+
+            data = Server();
+            data["messages"]["20"][0]["error"] = 500; // the oldest message, on the second page
+            (output, root) = Run(data);
+            Assert.Contains("#big ... [失敗] メッセージの取得に失敗しました。", output);
+            Assert.DoesNotContain("big.html", File.ReadAllText(Path.Combine(root, "index.html")));
         }
     }
 }

@@ -29,7 +29,8 @@ namespace DiscordBackup.Tests
         [Theory]
         [InlineData("{ \"BotToken\": \" \", \"GuildId\": \"1\" }", "[エラー] config.json に BotToken が設定されていません。")]
         [InlineData("{ \"BotToken\": \"t\", \"GuildId\": \"\" }", "[エラー] config.json に GuildId が設定されていません。")]
-        public void BlankTokenOrGuildStopsBeforeAnyRequest(string json, string error)
+        [InlineData("{ \"BotToken\": \"t\", \"GuildId\": \"1\",", "[エラー] config.json を読み込めませんでした。書式を確認してください。")]
+        public void BrokenOrBlankConfigStopsBeforeAnyRequest(string json, string error)
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllText(Path.Combine(dir, "config.json"), json);
@@ -47,6 +48,7 @@ namespace DiscordBackup.Tests
 
             Assert.Contains(error, output);
             Assert.DoesNotContain("サーバー情報を取得中", output);
+            Assert.Equal(json, File.ReadAllText(Path.Combine(dir, "config.json")));
         }
     }
 }
