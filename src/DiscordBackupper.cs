@@ -193,7 +193,7 @@ namespace DiscordBackup
             {
                 var response = await _http.GetAsync(url);
 
-                if ((int)response.StatusCode == 429) // Rate limit
+                if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests) // Rate limit
                 {
                     int wait = 1000;
                     if (response.Headers.TryGetValues("Retry-After", out var vals))
