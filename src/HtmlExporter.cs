@@ -78,7 +78,7 @@ namespace DiscordBackup
                 string displayName = !string.IsNullOrEmpty(msg.Author.GlobalName) ? msg.Author.GlobalName : msg.Author.Username;
                 string avatarUrl = msg.Author.Avatar != null
                     ? "https://cdn.discordapp.com/avatars/" + msg.Author.Id + "/" + msg.Author.Avatar + ".png?size=64"
-                    : "https://cdn.discordapp.com/embed/avatars/" + ((int)(long.Parse(msg.Author.Id.Substring(msg.Author.Id.Length > 17 ? msg.Author.Id.Length - 4 : 0)) % 5)) + ".png";
+                    : "https://cdn.discordapp.com/embed/avatars/" + (long.Parse(msg.Author.Id.Substring(msg.Author.Id.Length > 17 ? msg.Author.Id.Length - 4 : 0)) % 5) + ".png";
 
                 if (grouped)
                 {
@@ -133,14 +133,9 @@ namespace DiscordBackup
                 if (!string.IsNullOrEmpty(msg.EditedTimestamp))
                     sb.AppendLine("    <span class=\"edited\">(編集済み)</span>");
 
-                // Both branches close a single wrapper: msg-indent for grouped messages, msg-body
-                // otherwise. The outer message div is closed after this.
-                if (grouped)
-                    sb.AppendLine("  </div>");
-                else
-                {
-                    sb.AppendLine("  </div>");
-                }
+                // Closes the msg-indent wrapper of a grouped message, msg-body otherwise. The outer
+                // message div is closed after this.
+                sb.AppendLine("  </div>");
 
                 sb.AppendLine("</div>");
             }
