@@ -68,7 +68,7 @@ namespace DiscordBackup
             // Type 4 channels are categories; this maps category id to name for grouping.
             // ToDictionary throws if an id repeats.
             var categoryMap = allChannels.Where(c => c.Type == 4).ToDictionary(c => c.Id, c => c.Name);
-            var indexEntries = new List<(string Category, string ChannelName, string FilePath)>();
+            var indexEntries = new List<(string Category, string ChannelName, string FileName)>();
 
             // ④ チャンネルごとにバックアップ
             for (int i = 0; i < targets.Count; i++)
